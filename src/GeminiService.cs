@@ -24,7 +24,7 @@ namespace DeepSeekWordAddIn
 
         static GeminiService()
         {
-            BaseBackendUrl = "https://license-server.example";
+            BaseBackendUrl = LicenseManager.ApiBase;
 
             System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
             _client = new HttpClient { Timeout = TimeSpan.FromSeconds(300) };

@@ -40,7 +40,9 @@ namespace DeepSeekWordAddIn
     // =========================================================
     public static class LicenseManager
     {
-        internal const string ApiBase = "https://license-server.example";
+        // ADDIN_API_BASE points the add-in at another backend, such as a stand-in on this machine.
+        internal static readonly string ApiBase =
+            Environment.GetEnvironmentVariable("ADDIN_API_BASE") ?? "https://license-server.example";
 
         private const string RegRoot    = @"Software\MeldeRel";
         private const string RegLicKey  = "LicenseKey";

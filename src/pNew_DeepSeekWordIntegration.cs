@@ -539,14 +539,20 @@ namespace DeepSeekWordAddIn
                 _txtKey.ReadOnly        = true;
                 _btnActivate.Enabled    = false;
                 _btnDeactivate.Enabled  = true;
-                // The buy panel is shown only when fewer than 30 tokens are left. The non-Pro
-                // branch never sets Visible, so it keeps whatever value it had before.
+                // The buy panel is shown only when fewer than 30 tokens are left.
                 _promoPanel.Visible     = info.TokensRemaining < 30;
             }
             else
             {
+                _lblTierBadge.Text      = "FREE";
+                _lblStatus.Text         = "";
+                _lblTokenDisplay.Text      = string.Format("{0}/{1}  token gratis", info.FreeRemaining, LicenseInfo.FreeTierLimit);
+                // As in the task panes, amber while more than 1 free token is left, red at 1 or 0.
+                _lblTokenDisplay.ForeColor = info.FreeRemaining > 1 ? Color.FromArgb(255, 200, 60) : Color.FromArgb(255, 90, 90);
                 _txtKey.ReadOnly        = false;
                 _btnActivate.Enabled    = true;
+                _btnDeactivate.Enabled  = false;
+                _promoPanel.Visible     = true;
             }
             // The bar reads LicenseManager.Current when it paints, so it has to be repainted on
             // every refresh.

@@ -173,6 +173,48 @@ namespace DeepSeekWordAddIn
         }
 
         // =========================================================
+        // FORMATTED DOCUMENT
+        // =========================================================
+        public static void WriteFormattedDocument(Microsoft.Office.Interop.Word.Application app, string text, string templateLabel)
+        {
+            Microsoft.Office.Interop.Word.Selection sel = app.Selection;
+            FormatProfile profile = DetectProfile(templateLabel);
+            // As in InsertWatermark, collapsing first keeps the selected text. A selection that
+            // held text gets a new paragraph after it, so the document starts on its own line.
+            bool hadText = sel.End > sel.Start;
+            sel.Collapse(WdCollapseDirection.wdCollapseEnd);
+            if (hadText)
+                sel.TypeParagraph();
+
+            foreach (string rawLine in text.Split('\n'))
+            {
+                string line = rawLine.Trim();
+                if (line.Length == 0) continue;
+
+                // A leading marker picks the style and is removed from the text; a line without
+                // one is body text with a null marker.
+                string marker = null;
+                foreach (string key in _styleMap.Keys)
+                {
+                    if (line.StartsWith(key))
+                    {
+                        marker = key;
+                        line = line.Substring(key.Length).Trim();
+                        break;
+                    }
+                }
+
+                // The style comes first because setting it drops the paragraph's direct
+                // formatting; the profile is applied on top of it.
+                object style = _styleMap[marker ?? "[BODY]"];
+                sel.set_Style(ref style);
+                ApplyProfileFormat(sel, marker, profile);
+                sel.TypeText(line);
+                sel.TypeParagraph();
+            }
+        }
+
+        // =========================================================
         // PLAIN TEXT
         // =========================================================
         public static void WritePlainText(Microsoft.Office.Interop.Word.Application app, string text, bool afterSelection)
@@ -220,6 +262,19 @@ namespace DeepSeekWordAddIn
             { "[QUOTE]", "Quote"      },
             { "[BODY]",  "Body Text"  }
         };
+    }
+
+    /// <summary>
+    /// The formatting family that DetectProfile picks from a template's label.
+    /// </summary>
+    public enum FormatProfile
+    {
+        Default,
+        Academic,
+        Letter,
+        Bibliography,
+        Presentation,
+        Abstract
     }
 
     /// <summary>

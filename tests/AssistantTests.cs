@@ -1,0 +1,114 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using Servers;
+using Xunit;
+
+namespace DeepSeekWordAddIn.Tests
+{
+    /// <summary>The AI Assistant in the Windows Forms pane, with the Ollama stand-in running.</summary>
+    public class AssistantTests : AddInTest
+    {
+        private readonly OllamaStandIn _ollama = new OllamaStandIn("llama3.2:3b");
+        private readonly Microsoft.Office.Interop.Word.Application _word;
+
+        public AssistantTests()
+        {
+            _word = StartWord();
+            WaitFor(() => Field<Button>(OllamaPane, "_btnRefresh").Enabled);
+        }
+
+        public override void Dispose()
+        {
+            _ollama.Dispose();
+            base.Dispose();
+        }
+
+        private string Status => Field<Label>(OllamaPane, "_lblStatus").Text;
+
+        private void Run(string instruction)
+        {
+            Field<TextBox>(OllamaPane, "_txtPrompt").Text += instruction;
+            Field<Button>(OllamaPane, "_btnRun").PerformClick();
+            WaitFor(() => Field<Button>(OllamaPane, "_btnRun").Enabled);
+        }
+
+        [Fact]
+        public void GenerateWritesTheReplyFormattedByTheTemplateThenTheWatermark()
+        {
+            Field<ComboBox>(OllamaPane, "_cmbTemplate").SelectedItem = "📄 Makalah Ilmiah";
+            Assert.Equal(1, Field<ComboBox>(OllamaPane, "_cmbMode").SelectedIndex);
+
+            Run("Energi Terbarukan");
+
+            Assert.Equal("✓ Selesai!  Sisa token: 2", Status);
+            Assert.Equal(1, RegistryValue("FreeTokensUsed"));
+            var paragraphs = _word.ActiveDocument.Paragraphs;
+            var title = paragraphs[0];
+            Assert.Equal(("Energi Terbarukan", "Heading 1", 14f, 1), (title.Text, title.Style, title.Font.Size, title.Font.Bold));
+            var abstrak = paragraphs.First(p => p.Text == "Abstrak");
+            Assert.Equal(("Heading 2", 1), (abstrak.Style, abstrak.Font.Bold));
+            Assert.Contains(paragraphs, p => p.Style == "Body Text" && p.Text.StartsWith("Energi Terbarukan:") && p.Format.FirstLineIndent == 36);
+            var watermark = paragraphs.Last();
+            Assert.StartsWith("— Dibuat dengan IxvoVo Academic (Versi Gratis)", watermark.Text);
+            Assert.Equal((8f, 1), (watermark.Font.Size, watermark.Font.Italic));
+        }
+
+        [Fact]
+        public void TransformInsertsThePlainReplyAfterTheSelectedText()
+        {
+            _word.Selection.TypeText("Surya adalah sumber energi.");
+            _word.Selection.SetRange(0, 27);
+            Field<CheckBox>(OllamaPane, "_chkFormat").Checked = false;
+            Assert.True(Field<CheckBox>(OllamaPane, "_chkInsert").Checked);
+
+            Run("Ringkas teks ini");
+
+            var texts = _word.ActiveDocument.Paragraphs.Select(p => p.Text).ToList();
+            Assert.Equal(new[] { "Surya adalah sumber energi.", "[H1] Ringkas teks ini", "[BODY] Surya adalah sumber energi." }, texts.Take(3));
+            Assert.StartsWith("— Dibuat dengan", texts.Last());
+            Assert.Equal("✓ Selesai!  Sisa token: 2", Status);
+        }
+
+        [Fact]
+        public void HarmlessMistakesWarnAndSpendNothing()
+        {
+            Run("   ");
+            Assert.Equal("⚠ Isi instruksi atau pilih template terlebih dahulu.", Status);
+
+            Run("Parafrase teks ini");
+            Assert.Equal("⚠ Pilih teks di dokumen Word terlebih dahulu.", Status);
+
+            Assert.Equal("", _word.ActiveDocument.Text.Trim());
+            Assert.Null(RegistryValue("FreeTokensUsed"));
+            Assert.DoesNotContain("POST /api/generate", _ollama.Requests);
+        }
+
+        [Fact]
+        public void ServerProviderIsRefusedToAFreeUserBeforeAnyCall()
+        {
+            Field<ComboBox>(OllamaPane, "_cmbMode").SelectedIndex = 1;
+            Field<ComboBox>(OllamaPane, "_cmbProvider").SelectedItem = "🟣 Gemini Pro (Server)";
+
+            Run("Energi Terbarukan");
+
+            Assert.Equal("⛔ Gemini AI hanya tersedia untuk pengguna bertoken.\nKlik 🔑 Lisensi untuk beli token.", Status);
+            Assert.DoesNotContain(Backend.Requests, r => r.StartsWith("POST /api/ai/"));
+            Assert.Equal("", _word.ActiveDocument.Text.Trim());
+        }
+
+        [Fact]
+        public void ModelListFollowsWhetherOllamaRuns()
+        {
+            Assert.Equal(new object[] { "llama3.2:3b" }, Field<ComboBox>(OllamaPane, "_cmbModel").Items.Cast<object>());
+
+            _ollama.Dispose();
+            Field<Button>(OllamaPane, "_btnRefresh").PerformClick();
+            WaitFor(() => Status.StartsWith("⚠"));
+
+            Assert.Equal("⚠ Ollama tidak ditemukan. (Cek Provider Server)", Status);
+            Assert.Equal("Ollama tidak terdeteksi", Field<ComboBox>(OllamaPane, "_cmbModel").SelectedItem);
+            Assert.Contains("🟣 Gemini Pro (Server)", Field<ComboBox>(OllamaPane, "_cmbProvider").Items.Cast<string>());
+        }
+    }
+}
