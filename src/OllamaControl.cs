@@ -754,6 +754,8 @@ Format: APA 7th Edition.
             _lblStatus = new Label
             {
                 Text = "Memuat...",
+                // Status texts hold a plain "&" ("... Ollama & ... server models").
+                UseMnemonic = false,
                 Location = new Point(PAD, y),
                 Size = new Size(CW, 50),
                 Font = new Font("Segoe UI", 8.5f, FontStyle.Italic),

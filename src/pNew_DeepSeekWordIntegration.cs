@@ -546,9 +546,7 @@ namespace DeepSeekWordAddIn
             {
                 _lblTierBadge.Text      = "FREE";
                 _lblStatus.Text         = "";
-                _lblTokenDisplay.Text      = string.Format("{0}/{1}  token gratis", info.FreeRemaining, LicenseInfo.FreeTierLimit);
-                // As in the task panes, amber while more than 1 free token is left, red at 1 or 0.
-                _lblTokenDisplay.ForeColor = info.FreeRemaining > 1 ? Color.FromArgb(255, 200, 60) : Color.FromArgb(255, 90, 90);
+                _lblTokenDisplay.Text   = string.Format("{0}/{1}  token gratis", info.FreeRemaining, LicenseInfo.FreeTierLimit);
                 _txtKey.ReadOnly        = false;
                 _btnActivate.Enabled    = true;
                 _btnDeactivate.Enabled  = false;

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using DeepSeekWordAddIn;
@@ -15,15 +17,34 @@ using Word = Microsoft.Office.Interop.Word;
 namespace DeepSeekWordAddIn.Tests
 {
     /// <summary>
-    /// Clears the add-in's registry state around each test, and keeps the backend stand-in running
-    /// at ADDIN_API_BASE (test.runsettings) for the whole run.
+    /// Clears the add-in's registry state around each test, keeps the backend stand-in running at
+    /// ADDIN_API_BASE (test.runsettings) for the whole run, and runs the tests' windows on one UI thread.
     /// </summary>
     public abstract class AddInTest : IDisposable
     {
         protected static readonly BackendStandIn Backend;
 
-        // A static constructor, so the stand-in starts before the first test of any derived class.
-        static AddInTest() => Backend = new BackendStandIn(Environment.GetEnvironmentVariable("ADDIN_API_BASE"));
+        // One thread runs every window of the test run, as Word has one UI thread: Mono's
+        // WindowsFormsSynchronizationContext posts each await's continuation to the thread that
+        // first used it, and xunit may run the next test on another thread.
+        private static readonly BlockingCollection<Action> UiWork = new BlockingCollection<Action>();
+
+        // A static constructor, so the stand-in and the UI thread start before the first test of
+        // any derived class.
+        static AddInTest()
+        {
+            Backend = new BackendStandIn(Environment.GetEnvironmentVariable("ADDIN_API_BASE"));
+            // The thread takes the queue as a local: reading this class's statics from it would
+            // wait for this constructor, which waits for the thread.
+            var queue = UiWork;
+            var uiThread = new Thread(() =>
+            {
+                foreach (var work in queue.GetConsumingEnumerable()) work();
+            }) { IsBackground = true };
+            uiThread.SetApartmentState(ApartmentState.STA);
+            uiThread.Start();
+            OnUiThread(() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()));
+        }
 
         private WordWindow _window;
 
@@ -31,7 +52,7 @@ namespace DeepSeekWordAddIn.Tests
 
         public virtual void Dispose()
         {
-            _window?.Dispose();
+            if (_window != null) OnUiThread(_window.Dispose);
             ClearRegistry();
         }
 
@@ -44,13 +65,33 @@ namespace DeepSeekWordAddIn.Tests
         protected static object RegistryValue(string name) =>
             Registry.CurrentUser.OpenSubKey(@"Software\MeldeRel")?.GetValue(name);
 
-        /// <summary>Starts Word's stand-in window with the add-in loaded, as the host program does.</summary>
+        /// <summary>Runs a test's UI part on the UI thread and hands its failure back.</summary>
+        protected static void OnUiThread(Action test)
+        {
+            Exception failure = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                UiWork.Add(() =>
+                {
+                    try { test(); }
+                    catch (Exception e) { failure = e; }
+                    finally { done.Set(); }
+                });
+                done.Wait();
+            }
+            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+
+        /// <summary>
+        /// Starts Word's stand-in window with the add-in loaded, as the host program does, and waits
+        /// until the pane has loaded its model lists. Call it on the UI thread.
+        /// </summary>
         protected Word.Application StartWord()
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var word = new Word.Application();
             _window = new WordWindow(word);
             _window.Show();
+            WaitFor(() => Field<Button>(OllamaPane, "_btnRefresh").Enabled);
             return word;
         }
 

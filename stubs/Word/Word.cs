@@ -5,7 +5,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Xml.Linq;
@@ -242,7 +241,10 @@ namespace Microsoft.Office.Interop.Word
             int at = doc.Text.IndexOf(Text, comparison);
             bool found = at >= 0;
             while (at >= 0 && Equals(replace, WdReplace.wdReplaceAll))
-                at = doc.Text.IndexOf(Text, doc.Replace(at, at + Text.Length, Replacement.Text), comparison);
+            {
+                int next = doc.Replace(at, at + Text.Length, Replacement.Text);
+                at = doc.Text.IndexOf(Text, next, comparison);
+            }
             return found;
         }
     }

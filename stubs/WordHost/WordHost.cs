@@ -38,8 +38,7 @@ namespace WordHost
             Controls.Add(_view);
 
             var panes = new CustomTaskPaneCollection();
-            AddIn = new ThisAddIn(word, panes);
-            _ = AddIn.StartupAsync();
+            _ = new ThisAddIn(word, panes).StartupAsync();
             foreach (var pane in panes.Where(p => p.Visible))
             {
                 pane.Control.Dock = DockStyle.Right;
@@ -51,8 +50,6 @@ namespace WordHost
             _word.DocumentChange += () => BeginInvoke((Action)RefreshView);
             _word.Quitting += () => BeginInvoke((Action)Close);
         }
-
-        public ThisAddIn AddIn { get; }
 
         // The view ends each paragraph with "\r\n" where the document has the one mark '\r'.
         private int ToDocument(int viewPos) => _view.Text.Substring(0, viewPos).Replace("\r\n", "\r").Length;

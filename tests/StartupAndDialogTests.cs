@@ -1,15 +1,14 @@
 using System.Collections.Generic;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Office.Tools;
 using Xunit;
 
 namespace DeepSeekWordAddIn.Tests
 {
-    public class DialogTests : AddInTest
+    public class StartupAndDialogTests : AddInTest
     {
         [Fact]
-        public void StartupAddsTheFormsPaneEvenThoughTheWpfPaneCannotLoad()
+        public void StartupAddsTheFormsPaneEvenThoughTheWpfPaneCannotLoad() => OnUiThread(() =>
         {
             var word = new Microsoft.Office.Interop.Word.Application();
             var panes = new CustomTaskPaneCollection();
@@ -22,12 +21,12 @@ namespace DeepSeekWordAddIn.Tests
             Assert.IsType<OllamaControl>(pane.Control);
             Assert.True(pane.Visible);
             Assert.Equal("🆓 3/3 token gratis tersisa", Field<Label>(pane.Control, "_lblUsageInfo").Text);
-        }
+        });
 
         [Fact]
-        public async Task LicenceDialogShowsTheFreeStateForAFreeUser()
+        public void LicenceDialogShowsTheFreeStateForAFreeUser() => OnUiThread(() =>
         {
-            await LicenseManager.ConsumeTokenAsync();
+            LicenseManager.ConsumeTokenAsync().Wait();
 
             using (var dialog = new LicenseDialog())
             {
@@ -38,12 +37,11 @@ namespace DeepSeekWordAddIn.Tests
                 Assert.False(Field<Button>(dialog, "_btnDeactivate").Enabled);
                 Assert.True(Field<Panel>(dialog, "_promoPanel").Visible);
             }
-        }
+        });
 
         [Fact]
-        public void ActivatingAKeyIsRefusedWithTheServersMessageAndStoresNothing()
+        public void ActivatingAKeyIsRefusedWithTheServersMessageAndStoresNothing() => OnUiThread(() =>
         {
-            StartWord();
             using (var dialog = new LicenseDialog())
             {
                 dialog.Show();
@@ -55,10 +53,10 @@ namespace DeepSeekWordAddIn.Tests
             }
             Assert.Null(RegistryValue("LicenseKey"));
             Assert.False(LicenseManager.Current.IsPro);
-        }
+        });
 
         [Fact]
-        public void TemplateDataDialogDropsUntouchedPlaceholdersAndListsValuesInFieldOrder()
+        public void TemplateDataDialogDropsUntouchedPlaceholdersAndListsValuesInFieldOrder() => OnUiThread(() =>
         {
             var fields = new List<TemplateField>
             {
@@ -83,6 +81,6 @@ namespace DeepSeekWordAddIn.Tests
                     "=== GUNAKAN DATA DI ATAS DALAM DOKUMEN. Jangan gunakan placeholder [nama], [NIM], dsb. ===", ""
                 }, dialog.BuildDataBlock().Replace("\r", "").Split('\n'));
             }
-        }
+        });
     }
 }
