@@ -12,7 +12,6 @@ namespace DeepSeekWordAddIn
     /// </summary>
     public class ThisAddIn
     {
-        private OllamaControl _ollamaPane;
         // A delegate rather than a field of the WPF pane's type: Mono cannot load a class that
         // holds a WPF type, and the Windows Forms pane has to start without WPF.
         private Action _refreshWpfLicenseUI;
@@ -33,8 +32,8 @@ namespace DeepSeekWordAddIn
         /// </summary>
         public async Task StartupAsync()
         {
-            _ollamaPane = new OllamaControl();
-            CustomTaskPanes.Add(_ollamaPane, "IxvoVo Academic").Visible = true;
+            var ollamaPane = new OllamaControl();
+            CustomTaskPanes.Add(ollamaPane, "IxvoVo Academic").Visible = true;
             try
             {
                 AddWpfPane();
@@ -45,7 +44,7 @@ namespace DeepSeekWordAddIn
             }
 
             await LicenseManager.ValidateOnlineAsync();
-            _ollamaPane.RefreshLicenseUI();
+            ollamaPane.RefreshLicenseUI();
             _refreshWpfLicenseUI?.Invoke();
         }
 

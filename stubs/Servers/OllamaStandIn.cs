@@ -24,7 +24,7 @@ namespace Servers
             string model = (string)request["model"];
             if (!_models.Contains(model))
                 return (404, new JObject { ["error"] = $"model '{model}' not found" });
-            return (200, new JObject { ["model"] = model, ["response"] = Write((string)request["prompt"]), ["done"] = true });
+            return (200, new JObject { ["response"] = Write((string)request["prompt"]) });
         }
 
         /// <summary>
