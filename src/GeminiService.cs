@@ -109,6 +109,7 @@ namespace DeepSeekWordAddIn
                 string finalStatus;
                 JObject pollObj;
                 int pollRemaining;
+                int polls = 0;
 
                 do
                 {
@@ -134,7 +135,8 @@ namespace DeepSeekWordAddIn
                         return (resultText, pollRemaining, null);
                     }
                 }
-                while (finalStatus != "FAILED");
+                // A job that never finishes ends after 100 polls (about 300 s, the client's timeout).
+                while (finalStatus != "FAILED" && ++polls < 100);
 
                 string errorMessage = pollObj["errorMessage"]?.ToString() ?? "Terjadi kesalahan di server AI.";
                 return (null, pollRemaining, errorMessage);

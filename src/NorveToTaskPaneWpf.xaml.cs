@@ -892,7 +892,7 @@ namespace DeepSeekWordAddIn
                 {
                     // The form is shown modally on the UI thread. A null placeholder list becomes
                     // an empty one.
-                    var dlg = new TemplateDataDialog(tpl.Name, tpl.Placeholders ?? new List<TemplateField>());
+                    using var dlg = new TemplateDataDialog(tpl.Name, tpl.Placeholders ?? new List<TemplateField>());
                     if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                     {
                         SetStatusLib("🚀 Mengisi dokumen...", System.Windows.Media.Color.FromRgb(37, 99, 235));
@@ -1038,8 +1038,9 @@ namespace DeepSeekWordAddIn
             var wordApp = Globals.ThisAddIn.Application;
             string selectedText = string.Empty;
             // Reading the selection through COM can throw, for example when no document is open.
-            // In that case it is treated as no selection.
-            try { selectedText = wordApp.Selection?.Text?.Trim() ?? ""; } catch { }
+            // In that case it is treated as no selection. So is a collapsed one (Start == End),
+            // whose Selection.Text is the character after the cursor.
+            try { selectedText = wordApp.Selection?.Start == wordApp.Selection?.End ? "" : wordApp.Selection.Text?.Trim() ?? ""; } catch { }
 
             // Mode 1 writes new text from the instruction alone. Mode 0 needs selected text and
             // wraps it into the prompt below.
@@ -1235,8 +1236,9 @@ namespace DeepSeekWordAddIn
                 cmbMode.IsEnabled   = !isBusy;
                 cmbTemplate.IsEnabled = !isBusy;
                 // The provider box is locked during a run so _isGeminiProvider cannot change while
-                // a request is in flight.
+                // a request is in flight; so is the refresh button, which rebuilds the provider list.
                 cmbProvider.IsEnabled = !isBusy;
+                btnRefresh.IsEnabled = !isBusy;
                 progress.Visibility = isBusy
                     ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
             });
@@ -1282,7 +1284,7 @@ namespace DeepSeekWordAddIn
             string selectedText = string.Empty;
             var wordApp = Globals.ThisAddIn.Application;
 
-            try { selectedText = wordApp.Selection?.Text?.Trim() ?? ""; } catch { }
+            try { selectedText = wordApp.Selection?.Start == wordApp.Selection?.End ? "" : wordApp.Selection.Text?.Trim() ?? ""; } catch { }
 
             // A typed question takes priority over selected text. The selection is used only when
             // the box is empty.

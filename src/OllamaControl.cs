@@ -989,9 +989,9 @@ Format: APA 7th Edition.
             }
 
             var wordApp = Globals.ThisAddIn.Application;
-            // Word's Selection.Text ends with a paragraph mark or is a single mark when nothing is
-            // selected, so trimming lets an empty selection become an empty string.
-            string selectedText = wordApp.Selection?.Text?.Trim() ?? "";
+            // When nothing is selected, Word's Selection.Text is the character after the cursor, so
+            // a collapsed selection (Start == End) counts as empty; a selected text is trimmed.
+            string selectedText = wordApp.Selection?.Start == wordApp.Selection?.End ? "" : wordApp.Selection.Text?.Trim() ?? "";
             bool isGenerate = _cmbMode.SelectedIndex == 1;
             bool autoFormat = _chkFormat.Checked;
 
@@ -1173,8 +1173,9 @@ Format: APA 7th Edition.
             _cmbMode.Enabled = !b;
             _cmbTemplate.Enabled = !b;
             _cmbProvider.Enabled = !b;
-            // The progress bar is shared with SetRefreshBusy, so a model reload finishing during a
-            // run hides it early.
+            // No model reload can start during a run; the progress bar is shared with
+            // SetRefreshBusy, so one already running when the run starts still hides it early.
+            _btnRefresh.Enabled = !b;
             _progress.Visible = b;
         }
 

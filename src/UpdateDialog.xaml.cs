@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Windows;
 
 namespace DeepSeekWordAddIn
@@ -79,6 +80,8 @@ namespace DeepSeekWordAddIn
 
         private void WebClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            // Unduhan selesai atau gagal: WebClient tidak dipakai lagi
+            ((WebClient)sender).Dispose();
             this.Dispatcher.Invoke(() =>
             {
                 if (e.Error != null)
@@ -106,6 +109,15 @@ namespace DeepSeekWordAddIn
         {
             try
             {
+                // Hanya installer bertanda tangan digital yang sah (Authenticode) yang dijalankan
+                if (!IsSignedAndTrusted(_tempFilePath))
+                {
+                    File.Delete(_tempFilePath);
+                    MessageBox.Show("Installer update tidak lolos pemeriksaan tanda tangan digital dan tidak dijalankan.", "Update Gagal", MessageBoxButton.OK, MessageBoxImage.Error);
+                    this.Close();
+                    return;
+                }
+
                 // Launch installer file
                 ProcessStartInfo startInfo = new ProcessStartInfo
                 {
@@ -122,14 +134,62 @@ namespace DeepSeekWordAddIn
                 }
                 catch
                 {
-                    // Jika gagal memanggil Quit, paksa tutup process
-                    Environment.Exit(0);
+                    // Jika gagal memanggil Quit, Word tidak dipaksa tutup agar dokumen yang belum disimpan tidak hilang
+                    MessageBox.Show("Installer sudah berjalan. Simpan dokumen Anda, lalu tutup Microsoft Word untuk melanjutkan update.", "Update", MessageBoxButton.OK, MessageBoxImage.Information);
+                    this.Close();
                 }
             }
             catch (Exception ex)
             {
                 MessageBox.Show($"Gagal meluncurkan installer secara otomatis. File tersimpan di: {_tempFilePath}\nError: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
                 this.Close();
+            }
+        }
+
+        // WinVerifyTrust (wintrust.dll) memeriksa tanda tangan Authenticode dan rantai sertifikatnya
+        private static readonly Guid WintrustActionGenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private class WinTrustFileInfo
+        {
+            public int cbStruct = Marshal.SizeOf(typeof(WinTrustFileInfo));
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private class WinTrustData
+        {
+            public int cbStruct = Marshal.SizeOf(typeof(WinTrustData));
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice = 2;      // WTD_UI_NONE
+            public int fdwRevocationChecks; // WTD_REVOKE_NONE
+            public int dwUnionChoice = 1;   // WTD_CHOICE_FILE
+            public IntPtr pFile;
+            public int dwStateAction;       // WTD_STATEACTION_IGNORE
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, WinTrustData pWVTData);
+
+        private static bool IsSignedAndTrusted(string path)
+        {
+            IntPtr fileInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+            try
+            {
+                Marshal.StructureToPtr(new WinTrustFileInfo { pcwszFilePath = path }, fileInfo, false);
+                return WinVerifyTrust(IntPtr.Zero, WintrustActionGenericVerifyV2, new WinTrustData { pFile = fileInfo }) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(fileInfo, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(fileInfo);
             }
         }
     }

@@ -32,7 +32,11 @@ namespace DeepSeekWordAddIn.Tests
             Field<ComboBox>(OllamaPane, "_cmbTemplate").SelectedItem = "📄 Makalah Ilmiah";
             Assert.Equal(1, Field<ComboBox>(OllamaPane, "_cmbMode").SelectedIndex);
 
-            Run("Energi Terbarukan");
+            Field<TextBox>(OllamaPane, "_txtPrompt").Text += "Energi Terbarukan";
+            Field<Button>(OllamaPane, "_btnRun").PerformClick();
+            // A model reload during the run would rebuild the provider list and hide the progress bar.
+            Assert.False(Field<Button>(OllamaPane, "_btnRefresh").Enabled);
+            WaitFor(() => Field<Button>(OllamaPane, "_btnRun").Enabled);
 
             Assert.Equal("✓ Selesai!  Sisa token: 2", Status);
             Assert.Equal(1, RegistryValue("FreeTokensUsed"));
@@ -74,7 +78,13 @@ namespace DeepSeekWordAddIn.Tests
             Run("Parafrase teks ini");
             Assert.Equal("⚠ Pilih teks di dokumen Word terlebih dahulu.", Status);
 
-            Assert.Equal("", word.ActiveDocument.Text.Trim());
+            // A cursor inside a paragraph selects nothing, though Selection.Text is the next character.
+            word.Selection.TypeText("Surya adalah sumber energi.");
+            word.Selection.SetRange(9, 9);
+            Run("");
+            Assert.Equal("⚠ Pilih teks di dokumen Word terlebih dahulu.", Status);
+
+            Assert.Equal("Surya adalah sumber energi.", word.ActiveDocument.Text.Trim());
             Assert.Null(RegistryValue("FreeTokensUsed"));
             Assert.DoesNotContain("POST /api/generate", _ollama.Requests);
         });
