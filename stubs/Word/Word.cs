@@ -189,11 +189,7 @@ namespace Microsoft.Office.Interop.Word
         internal Selection(Document doc) : base(doc, 0, 0) { }
 
         /// <summary>As in Word, a collapsed selection's text is the character after the cursor.</summary>
-        public new string Text
-        {
-            get => Start == End ? Document.Text.Substring(Start, 1) : base.Text;
-            set => base.Text = value;
-        }
+        public new string Text => Start == End ? Document.Text.Substring(Start, 1) : base.Text;
 
         public Range Range => new Range(Document, Start, End);
         public Font Font => Document.ParagraphAt(Start, out _, out _).Font;
