@@ -69,7 +69,7 @@ namespace DeepSeekWordAddIn
                         else if (marker == "[BODY]" || marker == null)
                         {
                             sel.ParagraphFormat.Alignment = WdParagraphAlignment.wdAlignParagraphJustify;
-                            sel.ParagraphFormat.FirstLineIndent = 36;
+                            sel.ParagraphFormat.FirstLineIndent = PT_INDENT;
                         }
                         else
                         {
@@ -109,11 +109,11 @@ namespace DeepSeekWordAddIn
                         if (marker == "[BODY]")
                         {
                             sel.ParagraphFormat.Alignment = WdParagraphAlignment.wdAlignParagraphLeft;
-                            sel.ParagraphFormat.LeftIndent = 36;
+                            sel.ParagraphFormat.LeftIndent = PT_HANG;
                             // A negative first-line indent equal to the left indent makes a
                             // hanging indent. The first line starts at 0 pt and wrapped lines
                             // start at 36 pt.
-                            sel.ParagraphFormat.FirstLineIndent = -36;
+                            sel.ParagraphFormat.FirstLineIndent = -PT_HANG;
                         }
                         else
                         {
