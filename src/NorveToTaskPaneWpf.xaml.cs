@@ -470,9 +470,7 @@ namespace DeepSeekWordAddIn
                     bdTierBadge.Background  = new System.Windows.Media.SolidColorBrush(
                         System.Windows.Media.Color.FromRgb(224, 231, 255));
                     int rem = lic.FreeRemaining;
-                    // The free quota of 3 is hard-coded here and in the "token habis" messages.
-                    // Keep all of these in step.
-                    lblUsageInfo.Text       = $"{rem}/{3} token gratis tersisa";
+                    lblUsageInfo.Text       = $"{rem}/{LicenseInfo.FreeTierLimit} token gratis tersisa";
                     // The free tier only distinguishes two states: amber while more than 1 token
                     // is left, red at 1 or 0.
                     lblUsageInfo.Foreground = rem > 1
@@ -1002,7 +1000,7 @@ namespace DeepSeekWordAddIn
             {
                 string msg = lic.IsPro
                     ? "⛔ Token habis! Beli token tambahan via WhatsApp."
-                    : $"⛔ Token gratis habis ({3} token). Beli token untuk lanjut!";
+                    : $"⛔ Token gratis habis ({LicenseInfo.FreeTierLimit} token). Beli token untuk lanjut!";
                 SetStatus(msg, System.Windows.Media.Colors.Red);
                 using var dlg = new LicenseDialog();
                 dlg.ShowDialog();
@@ -1301,7 +1299,7 @@ namespace DeepSeekWordAddIn
             {
                 string msg = lic.IsPro
                     ? "⛔ Token habis! Beli token tambahan via WhatsApp."
-                    : $"⛔ Token gratis habis ({3} token). Beli token untuk lanjut!";
+                    : $"⛔ Token gratis habis ({LicenseInfo.FreeTierLimit} token). Beli token untuk lanjut!";
                 SetStatusAnswer(msg, System.Windows.Media.Colors.Red);
                 using var dlg = new LicenseDialog();
                 dlg.ShowDialog();

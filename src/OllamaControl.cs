@@ -810,9 +810,7 @@ Format: APA 7th Edition.
                 _lblTierBadge.BackColor = Color.FromArgb(220, 230, 250);
                 _lblTierBadge.ForeColor = Color.FromArgb(80, 100, 160);
                 int rem = info.FreeRemaining;
-                // The free quota of 3 is written into this text and the quota message in
-                // BtnRun_Click; the actual limit is whatever LicenseManager enforces.
-                _lblUsageInfo.Text = $"🆓 {rem}/{3} token gratis tersisa";
+                _lblUsageInfo.Text = $"🆓 {rem}/{LicenseInfo.FreeTierLimit} token gratis tersisa";
                 _lblUsageInfo.ForeColor = rem > 1
                     ? Color.FromArgb(200, 140, 30)
                     : Color.FromArgb(220, 50, 50);
@@ -956,7 +954,7 @@ Format: APA 7th Edition.
             {
                 string quotaMsg = lic.IsPro
                     ? "⛔ Token habis! Beli token tambahan via WhatsApp."
-                    : $"⛔ Token gratis habis ({3} token). Beli token untuk lanjut!";
+                    : $"⛔ Token gratis habis ({LicenseInfo.FreeTierLimit} token). Beli token untuk lanjut!";
                 SetStatus(quotaMsg, Color.Red);
                 using (var dlg = new LicenseDialog())
                     dlg.ShowDialog(this);

@@ -641,12 +641,12 @@ namespace DeepSeekWordAddIn
 
             float fraction = 0f;
             // For Pro, the fraction is remaining over total; a total of 0 leaves it at 0 so there
-            // is no division by zero. For non-Pro it is measured against 3, for example
-            // FreeRemaining 2 gives 0.67.
+            // is no division by zero. For non-Pro it is measured against FreeTierLimit, for
+            // example FreeRemaining 2 gives 0.67.
             if (info.IsPro && info.TokensTotal > 0)
                 fraction = (float)info.TokensRemaining / info.TokensTotal;
             else if (!info.IsPro)
-                fraction = info.FreeRemaining / 3.0f;
+                fraction = (float)info.FreeRemaining / LicenseInfo.FreeTierLimit;
 
             // The value is clamped so that remaining above total, or a negative count, cannot
             // overflow the bar or draw with a negative width.
