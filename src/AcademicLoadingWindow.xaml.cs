@@ -2,8 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Media.Effects;
-using Word = Microsoft.Office.Interop.Word;
 
 namespace DeepSeekWordAddIn
 {

@@ -97,7 +97,6 @@ namespace DeepSeekWordAddIn
                     return (null, 0, submitObj["message"]?.ToString() ?? "Gagal mensubmit job ke backend server.");
                 }
 
-                string status = submitObj["status"]?.ToString();
                 int remaining = submitObj["tokensRemaining"]?.Value<int>() ?? 0;
                 string jobId = submitObj["jobId"]?.ToString() ?? "";
                 if (string.IsNullOrEmpty(jobId))

@@ -8,10 +8,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Forms = System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Interop = Microsoft.Office.Interop.Word;
 using Word = Microsoft.Office.Interop.Word;
 
 namespace DeepSeekWordAddIn
@@ -487,7 +485,6 @@ namespace DeepSeekWordAddIn
 
         private void UpdateProviderAvailability()
         {
-            bool isPro = LicenseManager.Current.IsPro;
             // Called with null sender and null args so the handler only re-applies the visibility.
             // It cannot tell this call apart from a user selection.
             cmbProvider_SelectionChanged(null, null); // Force re-evaluation of provider visibility
@@ -782,11 +779,11 @@ namespace DeepSeekWordAddIn
         {
             // A missing PreviewUrl becomes an empty string. The request then throws and the card
             // shows "No Preview".
-            string docxUrl = string.IsNullOrEmpty(tpl.PreviewUrl) ? string.Empty : (tpl.PreviewUrl ?? string.Empty);
+            string previewUrl = tpl.PreviewUrl ?? string.Empty;
 
             try
             {
-                var bytes = await _http.GetByteArrayAsync(docxUrl);
+                var bytes = await _http.GetByteArrayAsync(previewUrl);
                 await this.Dispatcher.InvokeAsync(() =>
                 {
                     using (var ms = new MemoryStream(bytes))

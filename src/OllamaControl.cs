@@ -820,7 +820,6 @@ Format: APA 7th Edition.
 
         private void UpdateProviderAvailability()
         {
-            _ = LicenseManager.Current.IsPro;
             // Called with a null sender only to reapply the visibility of the model row for the
             // current provider selection.
             CmbProvider_Changed(null, EventArgs.Empty);
