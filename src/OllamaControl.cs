@@ -1024,30 +1024,30 @@ Format: APA 7th Edition.
                 // Panggil AI (Gemini via Server atau Ollama Lokal)
                 if (_isGeminiProvider)
                 {
-                    var (ok, tokensLeft, errMsg) = await GeminiService.GenerateViaBackendAsync(
+                    var (resText, newRemaining, resErr) = await GeminiService.GenerateViaBackendAsync(
                         lic.LicenseKey, _cmbProvider.SelectedItem.ToString(), systemPrompt, userPrompt);
                     // On a server error nothing is written and the local token count is left
                     // unchanged; SetBusy(false) here repeats what the finally block does anyway.
-                    if (errMsg != null)
+                    if (resErr != null)
                     {
-                        SetStatus("⚠ " + errMsg, Color.Red);
+                        SetStatus("⚠ " + resErr, Color.Red);
                         SetBusy(false);
                         return;
                     }
-                    result = ok;
+                    result = resText;
                     // The server reports the remaining balance, and that value replaces the local
                     // count instead of being decremented here.
-                    LicenseManager.Current.TokensRemaining = tokensLeft;
+                    LicenseManager.Current.TokensRemaining = newRemaining;
                 }
                 else
                 {
                     result = await CallOllamaAsync(_cmbModel.SelectedItem.ToString(), systemPrompt, userPrompt);
 
                     // Decrement token ONLY AFTER successful generate
-                    var (snOk, snMsg) = await LicenseManager.ConsumeTokenAsync("ollama_generate");
-                    if (!snOk)
+                    var (ok, consumeErr) = await LicenseManager.ConsumeTokenAsync("ollama_generate");
+                    if (!ok)
                     {
-                        SetStatus("⚠ Gagal catat token: " + snMsg, Color.DarkOrange);
+                        SetStatus("⚠ Gagal catat token: " + consumeErr, Color.DarkOrange);
                         SetBusy(false);
                         return;
                     }

@@ -253,7 +253,7 @@ namespace DeepSeekWordAddIn
         private const string WhatsAppUrl =
             "https://wa.me/620000000000?text=Halo%2C%20saya%20mau%20beli%20token%20NorveTo%20Academic!";
 
-        private const string buyUrl = "https://www.shop.example/#pricing";
+        private const string BuyUrl = "https://www.shop.example/#pricing";
 
         // ── Controls ──────────────────────────────────────────────────────
         private Panel       _headerPanel;
@@ -499,7 +499,7 @@ namespace DeepSeekWordAddIn
             };
             lnkBuy.LinkClicked += (s, e) =>
                 System.Diagnostics.Process.Start(
-                    new System.Diagnostics.ProcessStartInfo(buyUrl) { UseShellExecute = true });
+                    new System.Diagnostics.ProcessStartInfo(BuyUrl) { UseShellExecute = true });
             y += 34;
 
             _btnClose = MakeButton("✕  Tutup", 165, y, 120, primary: false);
